@@ -83,7 +83,7 @@ internal static class Program
 
     private static void StopLegacyInstances()
     {
-        var currentPid = Environment.ProcessId;
+        var currentPid = Process.GetCurrentProcess().Id;
         foreach (var processName in new[] { "QualaVia", "QualaViaBridge" })
         {
             foreach (var process in Process.GetProcessesByName(processName))
@@ -98,7 +98,7 @@ internal static class Program
 
                     try
                     {
-                        process.Kill(entireProcessTree: true);
+                        process.Kill();
                         process.WaitForExit(2000);
                     }
                     catch

@@ -97,8 +97,8 @@ public static class Program
             cfg.token,
             () => { lock (gate) return latest; },
             () => { lock (gate) return reducer.BuildMotionFrame(); },
-            snapshotHz: 500,
-            motionHz: 100);
+            stateIntervalMs: 500,
+            motionIntervalMs: 100);
         uplink.OnNotice += Log;
 
         using var cts = new CancellationTokenSource();

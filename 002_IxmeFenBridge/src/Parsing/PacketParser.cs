@@ -382,11 +382,11 @@ public static class PacketParser
     /// </summary>
     static long SecToMs(float sec) => sec <= 0 ? 0 : (long)MathF.Round(sec * 1000);
 
-    public static (int myTeamId, string[] names, int[] teams, int[] numbers, List<string>[] liveries) ReadParticipants(YearLayout ly, ReadOnlySpan<byte> data)
+    public static (int numCars, string[] names, int[] teams, int[] numbers, List<string>[] colours) ReadParticipants(YearLayout ly, ReadOnlySpan<byte> data)
     {
-        // The first byte after the header is read as the caller's team id; participant records
+        // The first byte after the header is the number of active cars; participant records
         // start one byte later.
-        int myTeamId = data[ly.HeaderSize];
+        int numCars = data[ly.HeaderSize];
         // The arrays are always MaxCars long while only CarCount entries are filled, so indexes
         // beyond the format's car count stay empty.
         var names = new string[MaxCars];
@@ -419,7 +419,7 @@ public static class PacketParser
                 }
             }
         }
-        return (myTeamId, names, teams, numbers, liveries);
+        return (numCars, names, teams, numbers, liveries);
     }
 
     public static TelemetryRow[] ReadTelemetry(YearLayout ly, ReadOnlySpan<byte> data)
@@ -574,14 +574,14 @@ public static class PacketParser
         return rows;
     }
 
-    public static (int myIndex, List<TyreSetRow> sets) ReadTyreSets(YearLayout ly, ReadOnlySpan<byte> data)
+    public static (int carIdx, List<TyreSetRow> sets) ReadTyreSets(YearLayout ly, ReadOnlySpan<byte> data)
     {
         var list = new List<TyreSetRow>(20);
-        // Tyre sets exist from 2023 and need the full fixed block: one fitted-index byte plus 20
+        // Tyre sets exist from 2023 and need the full fixed block: one car-index byte plus 20
         // ten-byte sets, 201 bytes after the header.
         if (ly.Format < 2023 || data.Length < ly.HeaderSize + 202)
             return (-1, list);
-        int fitted = data[ly.HeaderSize];
+        int carIdx = data[ly.HeaderSize];
         int o = ly.HeaderSize + 1;
         for (int i = 0; i < 20; i++)
         {
@@ -597,7 +597,7 @@ public static class PacketParser
                 LapDeltaMs = lapDelta, Fitted = data[s + 9]
             });
         }
-        return (fitted, list);
+        return (carIdx, list);
     }
 
     public static SessionHistoryPacket ReadSessionHistory(YearLayout ly, ReadOnlySpan<byte> data)

@@ -183,15 +183,15 @@ public sealed class Reducer
                 }
                 break;
 
-            case PacketIds.CarTelemetry:
+            case PacketIds.Telemetry:
                 _tel = PacketParser.ReadTelemetry(_layout, data);
                 break;
 
-            case PacketIds.CarTelemetry2025:
+            case PacketIds.Telemetry2:
                 _tel2 = PacketParser.ReadTelemetry2(_layout, data);
                 break;
 
-            case PacketIds.CarStatus:
+            case PacketIds.Status:
                 _status = PacketParser.ReadStatus(_layout, data);
                 // The legacy 2020 format carries the wear/damage payload inside the CarStatus
                 // packet. Extract it from the same datagram so both feed the same damage rows.
@@ -199,7 +199,7 @@ public sealed class Reducer
                     _damage = PacketParser.ReadLegacyDamage(_layout, data);
                 break;
 
-            case PacketIds.CarDamage:
+            case PacketIds.Damage:
                 _damage = PacketParser.ReadDamage(_layout, data);
                 break;
 
