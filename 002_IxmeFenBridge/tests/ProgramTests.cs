@@ -57,7 +57,9 @@ public sealed class ProgramTests : IDisposable
         while (!Read(output).Contains($"Listening for F1 UDP telemetry on 0.0.0.0:{port}") && DateTime.UtcNow < deadline)
             Thread.Sleep(100);
         Process.Start("kill", $"-INT {bridge.Id}")!.WaitForExit();
-        Assert.True(bridge.WaitForExit(15000), "the bridge did not stop on SIGINT");
+        bool stopped = bridge.WaitForExit(15000);
+        if (!stopped) bridge.Kill();
+        Assert.True(stopped, "the bridge did not stop on SIGINT");
         bridge.WaitForExit();
 
         var text = Read(output);
@@ -80,9 +82,10 @@ public sealed class ProgramTests : IDisposable
         using var bridge = Start(arguments);
         bridge.StandardInput.Write(input);
         bridge.StandardInput.Close();
-        var output = bridge.StandardOutput.ReadToEnd();
+        var output = bridge.StandardOutput.ReadToEndAsync();
+        if (!bridge.WaitForExit(20000)) bridge.Kill();
         bridge.WaitForExit();
-        return (bridge.ExitCode, output);
+        return (bridge.ExitCode, output.Result);
     }
 
     /// <summary>

@@ -320,6 +320,8 @@ public static class PacketParser
                 | (data[o + ly.OffCarPosition - 7] << 8)
                 | (data[o + ly.OffCarPosition - 6] << 16)
                 | (data[o + ly.OffCarPosition - 5] << 24));
+            // The safety-car delta is the float between total distance and car position.
+            row.SafetyCarDeltaSec = BitConverter.ToSingle(data.Slice(o + ly.OffCarPosition - 4, 4));
             row.CarPosition = r.U8();
             row.LapNum = r.U8();
             row.PitStatus = r.U8();
