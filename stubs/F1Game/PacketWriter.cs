@@ -96,7 +96,7 @@ internal sealed class PacketWriter
             w.Write((byte)0); w.Write((byte)0);                     // unserved drive-through, stop-go
             w.Write((byte)car.GridPosition);
             w.Write((byte)4);                                       // driverStatus: on track
-            w.Write((byte)(car.Finished ? 3 : 2));                  // resultStatus: active, finished
+            w.Write((byte)2);                                       // resultStatus: active
             w.Write((byte)0);                                       // pitLaneTimerActive
             w.Write((ushort)0); w.Write((ushort)0);                 // pitLaneTimeInLaneInMS, pitStopTimerInMS
             w.Write((byte)0);                                       // pitStopShouldServePen
