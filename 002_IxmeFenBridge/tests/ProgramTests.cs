@@ -31,8 +31,7 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public void Change_account_clears_the_saved_token_and_asks_again()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
-        File.WriteAllText(ConfigPath, """{"token":"saved-token-123"}""");
+        WriteConfig("""{"token":"saved-token-123"}""");
 
         var (code, output) = Run("--no-update-check --change-account", "\n");
 
@@ -44,8 +43,7 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public void A_valid_token_is_saved_over_a_malformed_file_then_onboarding_runs_until_SIGINT()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
-        File.WriteAllText(ConfigPath, "{ not json");
+        WriteConfig("{ not json");
         int port = 20000 + Random.Shared.Next(5000);
         using var bridge = Start($"--no-update-check --port {port} --endpoint http://127.0.0.1:9");
         var output = new StringBuilder();
@@ -71,6 +69,12 @@ public sealed class ProgramTests : IDisposable
         Assert.Equal("valid-token-123", saved.GetProperty("token").GetString());
         Assert.Equal(5, saved.GetProperty("publishHz").GetInt32());
         Assert.True(saved.GetProperty("checkForUpdates").GetBoolean());
+    }
+
+    private void WriteConfig(string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+        File.WriteAllText(ConfigPath, text);
     }
 
     private JsonElement Saved() => JsonDocument.Parse(File.ReadAllText(ConfigPath)).RootElement;

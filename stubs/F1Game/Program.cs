@@ -1,7 +1,6 @@
 // STAND-IN: this is not the F1 game, which can't be had here. It sends what the game sends over UDP
 // for a short simulated race, in the game's published F1 25 format (packet format 2025), so the
 // bridge's own intake and snapshot code can run on it. It shares no code with the bridge.
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
@@ -34,7 +33,6 @@ public static class Program
         }
 
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(TickSeconds));
-        var clock = Stopwatch.StartNew();
         for (long tick = 0; ; tick++)
         {
             if (tick % 20 == 0)

@@ -16,7 +16,7 @@ internal sealed class Race
     public Car[] Cars { get; }
     public int TotalLaps { get; }
     public double Time { get; private set; }
-    public bool Finished { get; private set; }
+    public bool Finished => Cars.Any(c => c.Finished);
     public Car Leader => Cars.MinBy(c => c.Position)!;
 
     public Race(int cars, int laps)
@@ -51,7 +51,6 @@ internal sealed class Race
         foreach (var a in Cars)
             foreach (var b in Cars)
                 if (before[a.Index] > before[b.Index] && a.Position < b.Position) passes.Add((a.Index, b.Index));
-        Finished = Cars.Any(c => c.Finished);
         return passes;
     }
 
