@@ -136,6 +136,11 @@ public sealed class ReducerTests
 
         Assert.Equal((1, 4, 25, 3, 88000L, 300.5, 5), (driver.Pos, driver.GridPos, driver.ChampionshipPoints,
             driver.ResultStatus, driver.BestMs, driver.FinalRaceTimeSeconds, driver.PenaltiesSec));
+
+        var r2020 = New(2020);
+        r2020.OnDatagram(new Packet(2020, PacketIds.LapData, 22 * 53).U8(44, 1).U8(45, 1).U8(52, 2).Bytes);
+        r2020.OnDatagram(new Packet(2020, PacketIds.FinalClassification, 1 + 22 * 37).U8(0, 1).U8(1, 1).F32(7, 35.087f).Bytes);
+        Assert.Equal(35087L, r2020.BuildSnapshot().Drivers[0].BestMs);
     }
 
     [Fact]

@@ -737,7 +737,8 @@ public static class PacketParser
             // From 2025 a result-reason byte follows the status, shifting the best lap and
             // everything after it by one.
             if (ly.Format >= 2025) fc.ResultReason = r.U8();
-            fc.BestLapMs = r.U32();
+            // 2020 sends the best lap as float seconds; later formats send u32 milliseconds.
+            fc.BestLapMs = ly.Format == 2020 ? SecToMs(r.F32()) : r.U32();
             fc.TotalRaceTimeSeconds = r.F64();
             fc.PenaltiesSeconds = r.U8();
             fc.NumPenalties = r.U8();
