@@ -138,7 +138,7 @@ public sealed class ReducerTests
             driver.ResultStatus, driver.BestMs, driver.FinalRaceTimeSeconds, driver.PenaltiesSec));
 
         var r2020 = New(2020);
-        r2020.OnDatagram(new Packet(2020, PacketIds.LapData, 22 * 53).U8(44, 1).U8(45, 1).U8(52, 2).Bytes);
+        r2020.OnDatagram(Laps2020());
         r2020.OnDatagram(new Packet(2020, PacketIds.FinalClassification, 1 + 22 * 37).U8(0, 1).U8(1, 1).F32(7, 35.087f).Bytes);
         Assert.Equal(35087L, r2020.BuildSnapshot().Drivers[0].BestMs);
     }
@@ -165,7 +165,7 @@ public sealed class ReducerTests
     public void Damage_telemetry_and_status_land_on_their_car_in_each_format()
     {
         var r2020 = New(2020);
-        r2020.OnDatagram(new Packet(2020, PacketIds.LapData, 22 * 53).U8(44, 1).U8(45, 1).U8(52, 2).Bytes);
+        r2020.OnDatagram(Laps2020());
         r2020.OnDatagram(new Packet(2020, PacketIds.Status, 22 * 60).U8(25, 40).U8(30, 16).U8(36, 20).U8(40, 5).U8(41, 6).Bytes);
         var d2020 = r2020.BuildSnapshot().Drivers[0];
         Assert.Equal((40.0, 20, 5, 6, 16), (d2020.Damage.TyreWear[0], d2020.Damage.FrontLeftWing, d2020.Damage.Engine, d2020.Damage.Gearbox, d2020.CompoundVisual));
@@ -195,6 +195,9 @@ public sealed class ReducerTests
 
     private static byte[] Status(int visual, int age) =>
         new Packet(2025, PacketIds.Status, 22 * 55, sessionTime: 11).U8(25, visual).U8(26, visual).U8(27, age).Bytes;
+
+    /// <summary>2020 lap data (53-byte rows, times in float seconds): car 0 is P1 on lap 1, active.</summary>
+    private static byte[] Laps2020() => new Packet(2020, PacketIds.LapData, 22 * 53).U8(44, 1).U8(45, 1).U8(52, 2).Bytes;
 
     /// <summary>Lap data in the 2021-2022 layout (43-byte rows) or the 2024+ layout (57-byte rows).</summary>
     private static byte[] Laps(int format, float time, params Car[] cars)
