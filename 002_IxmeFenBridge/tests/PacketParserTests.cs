@@ -24,6 +24,9 @@ public sealed class PacketParserTests
         Assert.False(PacketParser.TryReadHeader(new Packet(2019, 0, 10).Bytes, out _));
         Assert.False(PacketParser.TryReadHeader(new Packet(2027, 0, 10).Bytes, out _));
         Assert.False(PacketParser.TryReadHeader(old.AsSpan(0, 23), out _));
+        // A full car status packet fits its window: 22 cars of 60 bytes (2020), 24 of 59 (2026).
+        Assert.True(new YearLayout(2020).PlausiblePacketLength(PacketIds.Status, 24 + 22 * 60));
+        Assert.True(new YearLayout(2026).PlausiblePacketLength(PacketIds.Status, 29 + 24 * 59));
     }
 
     [Fact]

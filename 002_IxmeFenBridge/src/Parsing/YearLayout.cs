@@ -206,7 +206,7 @@ public sealed class YearLayout
             2 => rem > 400 && rem < 1500 && rem % LapStride > -CarCount && rem % LapStride < CarCount * 2,
             4 => rem > 200 && rem < 1500,
             6 => rem > 500 && rem < 1500,
-            7 => rem > 300 && rem < 1300,
+            7 => rem > 300 && rem < 1500,
             _ => length > 20 && length < 1600,
         };
     }
