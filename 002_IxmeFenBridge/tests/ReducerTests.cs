@@ -122,6 +122,17 @@ public sealed class ReducerTests
 
         second = reducer.BuildSnapshot().Drivers[1];
         Assert.Equal((3.25, null), (second.Gap, second.Interval));
+
+        // Nine leader crossings against eight: the car's eighth still pairs with the leader's eighth.
+        var race = New(2022);
+        for (int lap = 1; lap <= 9; lap++)
+        {
+            race.OnDatagram(Laps(2022, lap * 100 - 1, new Car(1, lap, 80000), new Car(2, lap, 78000)));
+            race.OnDatagram(Laps(2022, lap * 100, new Car(1, lap + 1, 100), new Car(2, lap, 79000)));
+            if (lap < 9) race.OnDatagram(Laps(2022, lap * 100 + 2.5f, new Car(1, lap + 1, 2600), new Car(2, lap + 1, 100)));
+        }
+        second = race.BuildSnapshot().Drivers[1];
+        Assert.Equal((2.5, 2.5), (second.Gap, second.Interval));
     }
 
     [Fact]

@@ -584,8 +584,8 @@ public sealed class Reducer
             var hist = _crossHistory[idx];
             hist.Add(sessionTime);
             // Only the last 8 crossings are kept. Gaps pair them by position from the start, so
-            // cars must be trimmed in step.
-            if (hist.Count > 8) hist.RemoveAt(0);
+            // every car's list is trimmed in step when one passes 8.
+            if (hist.Count > 8) foreach (var other in _crossHistory) if (other.Count > 0) other.RemoveAt(0);
         }
 
         // Detect new sector values from the packet and accumulate personal bests.
