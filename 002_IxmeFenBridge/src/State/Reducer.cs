@@ -419,7 +419,9 @@ public sealed class Reducer
     /// </summary>
     private void RebuildEventDerivedState()
     {
-        Array.Clear(_overtakes); Array.Clear(_collisions); Array.Clear(_fastestSpeedKph);
+        // Formats before 2023 count overtakes from position gains, not events, so they are kept.
+        if (_layout.Format >= 2023) Array.Clear(_overtakes);
+        Array.Clear(_collisions); Array.Clear(_fastestSpeedKph);
         Array.Clear(_lastInfraction); Array.Clear(_lastInfractionSeverity); Array.Clear(_lastInfractionPriority);
         _eventFlag = null;
         for (int i = _events.Count - 1; i >= 0; i--)
