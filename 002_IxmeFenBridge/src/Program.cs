@@ -168,8 +168,8 @@ public static class Program
     {
         var e = endpoint.TrimEnd('/');
         if (!e.StartsWith("http")) e = "https://" + e;
-        // Replace changes every "http" in the string, including any inside the host or path.
-        var ws = e.Replace("http", "ws", StringComparison.Ordinal);
+        // Only the leading "http" of the scheme becomes "ws"; the host and path stay as given.
+        var ws = "ws" + e["http".Length..];
         return new Uri(ws + "/ws/publish");
     }
 
